@@ -30,6 +30,11 @@ namespace ZalnoVik
             FIR_JPEG2000_V2011, /*Output image is of FIR 2011 format with JPEG2000 compression*/
         }
 
+        public enum ErrorCode
+        {
+            ERROR_NONE = 0      /*Success*/
+        }
+
          public enum DEVICE_DETECTION_EVENT
          {
               EVENT_DISCONNECTED,

@@ -151,6 +151,7 @@ namespace ZalnoVik
                 if (iRet == (int)ErrorCode.ERROR_NONE ) {
                     intTemplateLen = (StDeviceInfo.Width * StDeviceInfo.Height) + 5000;
                     intImageLen = (StDeviceInfo.Width * StDeviceInfo.Height) + 20000;
+                    deviceInfo = StDeviceInfo;
                 }
             }
             catch (Exception ex)
