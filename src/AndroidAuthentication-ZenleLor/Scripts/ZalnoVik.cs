@@ -577,9 +577,9 @@ namespace ZalnoVik
                         OnCaptureCompleted(ObjCaptureData);
 
                 });
-                DataThread.Start();
                 DataThread.Priority = ThreadPriority.Normal;
                 DataThread.IsBackground = true;
+                DataThread.Start();
             }
             catch (Exception ex)
             {
@@ -624,9 +624,9 @@ namespace ZalnoVik
                         OnPreview(ObjCaptureData);
 
                 });
-                DataThread.Start();
                 DataThread.Priority = ThreadPriority.Normal;
                 DataThread.IsBackground = true;
+                DataThread.Start();
             }
             catch (Exception)
             {
