@@ -15,6 +15,8 @@
 #include <string.h>
 #include <pthread.h>
 #include <unistd.h>
+#include <math.h>
+#include <time.h>
 #include <sys/stat.h>
 
 #define ERR_INVALID_PARAM        -1
@@ -22,6 +24,13 @@
 #define ERR_DEVICE_NOT_CONNECTED -3
 #define ERR_DEVICE_NOT_OPEN      -4
 #define ERR_BAD_FRAME            -5
+#define ERR_TIMEOUT              -6
+#define ERR_CAPTURE_STOPPED      -7
+#define ERR_CAPTURE_RUNNING      -8
+#define ERR_NO_CAPTURE_RUNNING   -9
+#define ERR_NO_IMAGE             -10
+#define ERR_FORMAT_UNSUPPORTED   -11
+#define ERR_BAD_TEMPLATE         -12
 #define ERR_LOG_FILE             -13
 
 typedef struct { char Model[12]; } DEVICE_LIST;
@@ -37,9 +46,16 @@ typedef struct {
 } ZENLELOR_DEVICE_INFO;
 
 typedef void (*DEVICE_DETECTION)(const char *DeviceName, int DeviceEvent);
+typedef void (*PREVIEW_CALLBACK)(int ErrorCode, int Quality, unsigned char *PreviewImage, int PreviewImageLen);
+typedef void (*CAPTURE_COMPLETE_CALLBACK)(int ErrorCode, int Quality, int Nfiq);
 
 enum { LOG_LEVEL_OFF, LOG_LEVEL_ERROR };
 enum { EVENT_DISCONNECTED, EVENT_CONNECTED };
+enum { IMAGE_BMP, IMAGE_JPEG2000, IMAGE_WSQ, IMAGE_RAW };
+#define TEMPLATE_FORMAT_COUNT 3          /* FMR_V2005, FMR_V2011, ANSI_V378 */
+#define GRID 16                          /* a template: "ZVT", its format, then GRID x GRID block means */
+#define TEMPLATE_LEN (4 + GRID * GRID)
+#define BMP_HEADER_LEN (14 + 40 + 1024)
 
 static const char *Supported[] = { "ZL100", "ZL200" };
 #define SUPPORTED_COUNT ((int)(sizeof(Supported) / sizeof(Supported[0])))
@@ -52,6 +68,10 @@ static int OpenWidth, OpenHeight;
 static DEVICE_DETECTION DetectionCallback;
 static unsigned KnownDevices;            /* bit i: Supported[i] was present at the last poll */
 static int DetectionStarted;
+static int Capturing;
+static volatile int StopRequested;
+static unsigned char *Captured;          /* the last captured image, CapturedWidth x CapturedHeight */
+static int CapturedWidth, CapturedHeight;
 
 const char *ZalnoVik_GetErrDescription(int ErrorNo)
 {
@@ -62,6 +82,13 @@ const char *ZalnoVik_GetErrDescription(int ErrorNo)
     case ERR_DEVICE_NOT_CONNECTED: return "Device not connected";
     case ERR_DEVICE_NOT_OPEN: return "Device not initialized";
     case ERR_BAD_FRAME: return "Frame unreadable or of another size than at init";
+    case ERR_TIMEOUT: return "Capture timed out";
+    case ERR_CAPTURE_STOPPED: return "Capture stopped";
+    case ERR_CAPTURE_RUNNING: return "A capture is already in progress";
+    case ERR_NO_CAPTURE_RUNNING: return "No capture in progress";
+    case ERR_NO_IMAGE: return "No image captured";
+    case ERR_FORMAT_UNSUPPORTED: return "Format not supported";
+    case ERR_BAD_TEMPLATE: return "Template malformed or not of the format asked for";
     case ERR_LOG_FILE: return "Log file cannot be opened";
     default: return "Unknown error";
     }
@@ -199,6 +226,8 @@ int ZalnoVik_InitDevice(int Fd, const unsigned char *Name, int Length, ZENLELOR_
     OpenModel = Model;
     OpenWidth = Width;
     OpenHeight = Height;
+    free(Captured);
+    Captured = NULL;
     pthread_mutex_unlock(&Lock);
     return 0;
 }
@@ -208,6 +237,8 @@ int ZalnoVik_UninitDevice(void)
     pthread_mutex_lock(&Lock);
     int Ret = OpenModel < 0 ? ERR_DEVICE_NOT_OPEN : 0;
     OpenModel = -1;
+    free(Captured);
+    Captured = NULL;
     pthread_mutex_unlock(&Lock);
     return Result(__func__, Ret);
 }
@@ -264,5 +295,258 @@ int ZalnoVik_RegisterDetectionCallback(DEVICE_DETECTION Callback)
         pthread_detach(Thread);
     }
     pthread_mutex_unlock(&Lock);
+    return 0;
+}
+
+/* 0 to 100 from the frame's contrast (its standard deviation); a uniform frame scores 0. */
+static int FrameQuality(const unsigned char *Pixels, size_t Size)
+{
+    double Sum = 0, Squares = 0;
+    for (size_t i = 0; i < Size; i++) {
+        Sum += Pixels[i];
+        Squares += (double)Pixels[i] * Pixels[i];
+    }
+    double Mean = Sum / Size, Variance = Squares / Size - Mean * Mean;
+    int Quality = Variance > 0 ? (int)(sqrt(Variance) * 100 / 64) : 0;
+    return Quality > 100 ? 100 : Quality;
+}
+
+static void Put32(unsigned char *At, unsigned Value)
+{
+    for (int i = 0; i < 4; i++)
+        At[i] = (unsigned char)(Value >> (8 * i));
+}
+
+/* Writes an 8-bit grayscale BMP with its palette, bottom-up; returns its length. */
+static int WriteBmp(const unsigned char *Pixels, int Width, int Height, unsigned char *Out)
+{
+    int Stride = (Width + 3) & ~3, Length = BMP_HEADER_LEN + Stride * Height;
+    memset(Out, 0, Length);
+    Out[0] = 'B';
+    Out[1] = 'M';
+    Put32(Out + 2, Length);
+    Put32(Out + 10, BMP_HEADER_LEN);
+    Put32(Out + 14, 40);
+    Put32(Out + 18, Width);
+    Put32(Out + 22, Height);
+    Out[26] = 1;                         /* planes */
+    Out[28] = 8;                         /* bits per pixel */
+    Put32(Out + 34, Stride * Height);
+    Put32(Out + 38, 19685);              /* 500 dpi in pixels per metre */
+    Put32(Out + 42, 19685);
+    Put32(Out + 46, 256);
+    for (int i = 0; i < 256; i++)
+        memset(Out + 54 + 4 * i, i, 3);
+    for (int y = 0; y < Height; y++)
+        memcpy(Out + BMP_HEADER_LEN + (size_t)(Height - 1 - y) * Stride, Pixels + (size_t)y * Width, Width);
+    return Length;
+}
+
+static long ElapsedMs(const struct timespec *Start)
+{
+    struct timespec Now;
+    clock_gettime(CLOCK_MONOTONIC, &Now);
+    return (Now.tv_sec - Start->tv_sec) * 1000 + (Now.tv_nsec - Start->tv_nsec) / 1000000;
+}
+
+/* Reads the open reader's frame about every 100 ms, previews each, and keeps the first good enough. */
+static int CaptureLoop(int MinQuality, int TimeOut, int *Quality, int *Nfiq, PREVIEW_CALLBACK Preview)
+{
+    struct timespec Start;
+    clock_gettime(CLOCK_MONOTONIC, &Start);
+    for (;;) {
+        int Width, Height;
+        pthread_mutex_lock(&Lock);
+        int Model = OpenModel, ExpectedWidth = OpenWidth, ExpectedHeight = OpenHeight;
+        pthread_mutex_unlock(&Lock);
+        if (StopRequested)
+            return ERR_CAPTURE_STOPPED;
+        if (Model < 0)
+            return ERR_DEVICE_NOT_OPEN;
+        unsigned char *Pixels = ReadFrame(Model, &Width, &Height);
+        if (!Pixels)
+            return IsPresent(Model) ? ERR_BAD_FRAME : ERR_DEVICE_NOT_CONNECTED;
+        if (Width != ExpectedWidth || Height != ExpectedHeight) {
+            free(Pixels);
+            return ERR_BAD_FRAME;
+        }
+        int FrameQ = FrameQuality(Pixels, (size_t)Width * Height);
+        unsigned char *Bmp = Preview ? malloc(BMP_HEADER_LEN + (size_t)((Width + 3) & ~3) * Height) : NULL;
+        if (Bmp) {
+            Preview(0, FrameQ, Bmp, WriteBmp(Pixels, Width, Height, Bmp));
+            free(Bmp);
+        }
+        if (FrameQ >= MinQuality) {
+            pthread_mutex_lock(&Lock);
+            free(Captured);
+            Captured = Pixels;
+            CapturedWidth = Width;
+            CapturedHeight = Height;
+            pthread_mutex_unlock(&Lock);
+            *Quality = FrameQ;
+            *Nfiq = 5 - FrameQ / 21;     /* 1 (best) to 5 */
+            return 0;
+        }
+        free(Pixels);
+        for (int Slept = 0; Slept < 100 && !StopRequested; Slept += 10)
+            usleep(10 * 1000);
+        if (ElapsedMs(&Start) >= TimeOut)
+            return ERR_TIMEOUT;
+    }
+}
+
+static int BeginCapture(void)
+{
+    pthread_mutex_lock(&Lock);
+    int Ret = OpenModel < 0 ? ERR_DEVICE_NOT_OPEN : Capturing ? ERR_CAPTURE_RUNNING : 0;
+    if (Ret == 0) {
+        Capturing = 1;
+        StopRequested = 0;
+    }
+    pthread_mutex_unlock(&Lock);
+    return Ret;
+}
+
+static void EndCapture(void)
+{
+    pthread_mutex_lock(&Lock);
+    Capturing = 0;
+    pthread_mutex_unlock(&Lock);
+}
+
+int ZalnoVik_AutoCapture(int MinQuality, int TimeOut, int *Quality, int *Nfiq, PREVIEW_CALLBACK Preview)
+{
+    if (!Quality || !Nfiq)
+        return Result(__func__, ERR_INVALID_PARAM);
+    *Quality = *Nfiq = 0;
+    int Ret = BeginCapture();
+    if (Ret == 0) {
+        Ret = CaptureLoop(MinQuality, TimeOut, Quality, Nfiq, Preview);
+        EndCapture();
+    }
+    return Result(__func__, Ret);
+}
+
+typedef struct {
+    int MinQuality, TimeOut;
+    PREVIEW_CALLBACK Preview;
+    CAPTURE_COMPLETE_CALLBACK Complete;
+} CAPTURE_JOB;
+
+static void *CaptureThread(void *Argument)
+{
+    CAPTURE_JOB Job = *(CAPTURE_JOB *)Argument;
+    int Quality = 0, Nfiq = 0;
+    free(Argument);
+    int Ret = Result("ZalnoVik_StartCapture", CaptureLoop(Job.MinQuality, Job.TimeOut, &Quality, &Nfiq, Job.Preview));
+    EndCapture();
+    if (Job.Complete)
+        Job.Complete(Ret, Quality, Nfiq);
+    return NULL;
+}
+
+int ZalnoVik_StartCapture(int MinQuality, int TimeOut, PREVIEW_CALLBACK Preview, CAPTURE_COMPLETE_CALLBACK Complete)
+{
+    pthread_t Thread;
+    int Ret = BeginCapture();
+    if (Ret == 0) {
+        CAPTURE_JOB *Job = malloc(sizeof *Job);
+        *Job = (CAPTURE_JOB){ MinQuality, TimeOut, Preview, Complete };
+        if (pthread_create(&Thread, NULL, CaptureThread, Job) == 0) {
+            pthread_detach(Thread);
+        } else {
+            free(Job);
+            EndCapture();
+            Ret = ERR_INVALID_PARAM;
+        }
+    }
+    return Result(__func__, Ret);
+}
+
+int ZalnoVik_StopCapture(void)
+{
+    pthread_mutex_lock(&Lock);
+    int Ret = Capturing ? 0 : ERR_NO_CAPTURE_RUNNING;
+    if (Capturing)
+        StopRequested = 1;
+    pthread_mutex_unlock(&Lock);
+    return Result(__func__, Ret);
+}
+
+int ZalnoVik_GetImage(unsigned char *Image, int *Length, int Format, int CompressionRatio)
+{
+    int Ret = 0;
+    (void)CompressionRatio;
+    if (!Image || !Length)
+        return Result(__func__, ERR_INVALID_PARAM);
+    pthread_mutex_lock(&Lock);
+    if (!Captured) {
+        Ret = ERR_NO_IMAGE;
+    } else if (Format == IMAGE_BMP) {
+        *Length = WriteBmp(Captured, CapturedWidth, CapturedHeight, Image);
+    } else if (Format == IMAGE_RAW) {
+        *Length = CapturedWidth * CapturedHeight;
+        memcpy(Image, Captured, *Length);
+    } else {
+        Ret = ERR_FORMAT_UNSUPPORTED;
+    }
+    pthread_mutex_unlock(&Lock);
+    return Result(__func__, Ret);
+}
+
+int ZalnoVik_GetTemplate(unsigned char *Template, int *Length, int Format, int CompressionRatio)
+{
+    long Sums[GRID * GRID] = { 0 }, Counts[GRID * GRID] = { 0 };
+    int Ret = 0;
+    (void)CompressionRatio;
+    if (!Template || !Length)
+        return Result(__func__, ERR_INVALID_PARAM);
+    if (Format < 0 || Format >= TEMPLATE_FORMAT_COUNT)
+        return Result(__func__, ERR_FORMAT_UNSUPPORTED);
+    pthread_mutex_lock(&Lock);
+    if (!Captured) {
+        Ret = ERR_NO_IMAGE;
+    } else {
+        for (int y = 0; y < CapturedHeight; y++)
+            for (int x = 0; x < CapturedWidth; x++) {
+                int Block = y * GRID / CapturedHeight * GRID + x * GRID / CapturedWidth;
+                Sums[Block] += Captured[(size_t)y * CapturedWidth + x];
+                Counts[Block]++;
+            }
+        memcpy(Template, "ZVT", 3);
+        Template[3] = (unsigned char)Format;
+        for (int i = 0; i < GRID * GRID; i++)
+            Template[4 + i] = (unsigned char)(Counts[i] ? Sums[i] / Counts[i] : 0);
+        *Length = TEMPLATE_LEN;
+    }
+    pthread_mutex_unlock(&Lock);
+    return Result(__func__, Ret);
+}
+
+static int IsTemplate(const unsigned char *Template, int Length, int Format)
+{
+    return Template && Length == TEMPLATE_LEN && memcmp(Template, "ZVT", 3) == 0 && Template[3] == Format;
+}
+
+/* The score, 0 to 100, is the correlation of the two grids of block means; none below 0. */
+int ZalnoVik_MatchTemplate(const unsigned char *Probe, int ProbeLen, const unsigned char *Gallery, int GalleryLen,
+                           int *Score, int Format)
+{
+    double P = 0, G = 0, PP = 0, GG = 0, PG = 0, n = GRID * GRID;
+    if (!Score)
+        return Result(__func__, ERR_INVALID_PARAM);
+    *Score = 0;
+    if (!IsTemplate(Probe, ProbeLen, Format) || !IsTemplate(Gallery, GalleryLen, Format))
+        return Result(__func__, ERR_BAD_TEMPLATE);
+    for (int i = 4; i < TEMPLATE_LEN; i++) {
+        P += Probe[i];
+        G += Gallery[i];
+        PP += Probe[i] * Probe[i];
+        GG += Gallery[i] * Gallery[i];
+        PG += Probe[i] * Gallery[i];
+    }
+    double Covariance = PG - P * G / n, VarianceP = PP - P * P / n, VarianceG = GG - G * G / n;
+    double Correlation = VarianceP > 0 && VarianceG > 0 ? Covariance / sqrt(VarianceP * VarianceG) : 0;
+    *Score = Correlation > 0 ? (int)(Correlation * 100 + 0.5) : 0;
     return 0;
 }
