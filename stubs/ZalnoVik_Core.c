@@ -260,7 +260,21 @@ int ZalnoVik_EnableLogs(int Level, const char *Path)
     return 0;
 }
 
-/* Polls the device folder and tells the registered callback of each reader that comes or goes. */
+typedef struct {
+    DEVICE_DETECTION Callback;
+    int Model, Event;
+} DETECTION_EVENT;
+
+static void *Notify(void *Argument)
+{
+    DETECTION_EVENT *Event = Argument;
+    Event->Callback(Supported[Event->Model], Event->Event);
+    return NULL;
+}
+
+/* Polls the device folder and tells the registered callback of each reader that comes or goes. Each call
+   runs on a short thread of its own, so that a runtime that the callback enters (Mono) does not wait at
+   exit for this endless poll. */
 static void *DetectionThread(void *Unused)
 {
     (void)Unused;
@@ -274,9 +288,12 @@ static void *DetectionThread(void *Unused)
         unsigned Changed = Present ^ KnownDevices;
         KnownDevices = Present;
         pthread_mutex_unlock(&Lock);
-        for (int i = 0; Callback && i < SUPPORTED_COUNT; i++)
-            if (Changed & (1u << i))
-                Callback(Supported[i], (Present & (1u << i)) ? EVENT_CONNECTED : EVENT_DISCONNECTED);
+        for (int i = 0; Callback && i < SUPPORTED_COUNT; i++) {
+            DETECTION_EVENT Event = { Callback, i, (Present & (1u << i)) ? EVENT_CONNECTED : EVENT_DISCONNECTED };
+            pthread_t Thread;
+            if ((Changed & (1u << i)) && pthread_create(&Thread, NULL, Notify, &Event) == 0)
+                pthread_join(Thread, NULL);
+        }
         usleep(150 * 1000);
     }
     return NULL;
