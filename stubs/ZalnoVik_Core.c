@@ -334,10 +334,15 @@ static void Put32(unsigned char *At, unsigned Value)
         At[i] = (unsigned char)(Value >> (8 * i));
 }
 
+static int BmpLength(int Width, int Height)
+{
+    return BMP_HEADER_LEN + ((Width + 3) & ~3) * Height;
+}
+
 /* Writes an 8-bit grayscale BMP with its palette, bottom-up; returns its length. */
 static int WriteBmp(const unsigned char *Pixels, int Width, int Height, unsigned char *Out)
 {
-    int Stride = (Width + 3) & ~3, Length = BMP_HEADER_LEN + Stride * Height;
+    int Stride = (Width + 3) & ~3, Length = BmpLength(Width, Height);
     memset(Out, 0, Length);
     Out[0] = 'B';
     Out[1] = 'M';
@@ -388,7 +393,7 @@ static int CaptureLoop(int MinQuality, int TimeOut, int *Quality, int *Nfiq, PRE
             return ERR_BAD_FRAME;
         }
         int FrameQ = FrameQuality(Pixels, (size_t)Width * Height);
-        unsigned char *Bmp = Preview ? malloc(BMP_HEADER_LEN + (size_t)((Width + 3) & ~3) * Height) : NULL;
+        unsigned char *Bmp = Preview ? malloc(BmpLength(Width, Height)) : NULL;
         if (Bmp) {
             Preview(0, FrameQ, Bmp, WriteBmp(Pixels, Width, Height, Bmp));
             free(Bmp);
