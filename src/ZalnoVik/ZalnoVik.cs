@@ -74,8 +74,7 @@ namespace ZalnoVik
             int iRet = -1;
             try
             {
-                int iNameLen = (int)strProductName.Length;
-                iRet = ZalnoVikNative.IsDeviceConnected(Encoding.Default.GetBytes(strProductName.ToUpper()), iNameLen);
+                iRet = ZalnoVikNative.IsDeviceConnected(Encoding.Default.GetBytes(strProductName.ToUpper()), strProductName.Length);
             }
             catch (Exception ex)
             {
@@ -146,8 +145,7 @@ namespace ZalnoVik
             int iRet = -1;            
             try
             {
-                Int32 NameLen = (int)pcProductName.Length;                
-                iRet = ZalnoVikNative.InitDevice(Encoding.Default.GetBytes(pcProductName), NameLen, ref StDeviceInfo);
+                iRet = ZalnoVikNative.InitDevice(Encoding.Default.GetBytes(pcProductName), pcProductName.Length, ref StDeviceInfo);
                 if (iRet == (int)ErrorCode.ERROR_NONE ) {
                     intTemplateLen = (StDeviceInfo.Width * StDeviceInfo.Height) + 5000;
                     intImageLen = (StDeviceInfo.Width * StDeviceInfo.Height) + 20000;
@@ -180,8 +178,7 @@ namespace ZalnoVik
             string strError = "";
             try
             {
-                IntPtr ptrdescription = ZalnoVikNative.GetErrDescription(err);
-                strError=Marshal.PtrToStringAnsi(ptrdescription);
+                strError=Marshal.PtrToStringAnsi(ZalnoVikNative.GetErrDescription(err));
                 
             }
             catch (Exception ex)
@@ -274,17 +271,17 @@ namespace ZalnoVik
         {
 
             int iRet = -1;
-            byte[] bTeplate = new byte[intTemplateLen];
+            byte[] bTemplate = new byte[intTemplateLen];
             try
             {
                 bytesTemplate = null;
                 Int32 tempLen;
 
-                iRet = ZalnoVikNative.GetTemplate(bTeplate, out tempLen, Format, CompressionRatio);
+                iRet = ZalnoVikNative.GetTemplate(bTemplate, out tempLen, Format, CompressionRatio);
                 if (iRet == (int)ErrorCode.ERROR_NONE)
                 {
                     bytesTemplate = new Byte[tempLen];
-                    Array.Copy(bTeplate, bytesTemplate, tempLen);
+                    Array.Copy(bTemplate, bytesTemplate, tempLen);
                 }
             }
             catch (Exception ex)
@@ -599,12 +596,10 @@ namespace ZalnoVik
                     ObjCaptureData._Quality = Quality;
                     try
                     {
-                        Bitmap bmp;
                         using (var ms = new MemoryStream(bmpBytes))
                         {
-                            bmp = new Bitmap(ms);
+                            ObjCaptureData._AutoCaptureBitmap = new Bitmap(ms);
                         }
-                        ObjCaptureData._AutoCaptureBitmap = bmp;
                     }
                     catch (Exception ex)
                     {
